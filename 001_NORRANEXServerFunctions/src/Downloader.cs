@@ -27,7 +27,7 @@ namespace NORRANEX.Server.Functions
     public class Downloader
     {
         private static HttpClient Http;
-        public static Func<YoutubeClient, VideoId, Task<StreamManifest>> GetManifest = (ytc, Id) => ytc.Videos.Streams.GetManifestAsync(Id);
+        public static Func<YoutubeClient, VideoId, Task<StreamManifest>> GetManifest = (ytc, Id) => ytc.Videos.Streams.GetManifestAsync(Id).AsTask();
         public static Dictionary<string, List<(string uri, string description, string method)>> Endpoints = new Dictionary<string, List<(string uri, string description, string method)>>();
         public class Lockable<T>
         {
@@ -130,6 +130,7 @@ namespace NORRANEX.Server.Functions
         public static Downloader DL = new Downloader();
         public Downloader()
         {
+            foreach (string dir in new[] { "Info", "Converted", "NotConverted", "Audio", "Download", "Thumbnails" }) Directory.CreateDirectory(dir);
         }
 
         public static YoutubeClient CreateYoutubeClient()
@@ -402,8 +403,8 @@ namespace NORRANEX.Server.Functions
                 i++;
                 return File.Exists(nameSrc);
             }
-            i++;
             nameDest = Path.Combine(Path.GetDirectoryName(nameSrc), string.Format("{0} ({1}){2}", Path.GetFileNameWithoutExtension(nameSrc), i, Path.GetExtension(nameSrc)));
+            i++;
             return File.Exists(nameDest);
         }
         async Task DownloadHDVideo(SavedVideoObject v, CancellationToken token)
@@ -976,6 +977,7 @@ namespace NORRANEX.Server.Functions
             try
             {
                 string pth = Path.Combine("Thumbnails", w + "x" + h, id + ".jpg");
+                Directory.CreateDirectory(Path.GetDirectoryName(pth));
                 if (!File.Exists(pth))
                     ffmpeg.download_thumbnail(tnail, pth);
             }
@@ -989,6 +991,7 @@ namespace NORRANEX.Server.Functions
             try
             {
                 string pth = Path.Combine("Thumbnails", w + "x" + h, id + ".jpg");
+                Directory.CreateDirectory(Path.GetDirectoryName(pth));
                 if (!File.Exists(pth))
                 {
                     using (FileStream fs = File.Create(pth))
@@ -1132,9 +1135,9 @@ namespace NORRANEX.Server.Functions
             {
                 if (VideoId.TryParse(id) is VideoId v) DownloadVideo(v, res);
             }
+            else if (ChannelId.TryParse(id) is ChannelId cid) DownloadChannel(cid, res);
             else if (PlaylistId.TryParse(id) is PlaylistId pid) DownloadPlaylist(pid, res);
             else if (VideoId.TryParse(id) is VideoId vid) DownloadVideo(vid, res);
-            else if (ChannelId.TryParse(id) is ChannelId cid) DownloadChannel(cid, res);
             else if (UserName.TryParse(id) is UserName uid) DownloadUser(uid, res);
         }
 

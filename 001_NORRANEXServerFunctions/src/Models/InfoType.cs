@@ -1,0 +1,9 @@
+namespace NORRANEX.Server.Models
+{
+    public enum InfoType
+    {
+        Video,
+        Playlist,
+        Channel
+    }
+}

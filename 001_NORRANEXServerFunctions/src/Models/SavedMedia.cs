@@ -1,0 +1,9 @@
+namespace NORRANEX.Server.Models
+{
+    public class SavedMedia
+    {
+        public string Title { get; set; }
+        public string Id { get; set; }
+        public InfoType Kind { get; set; }
+    }
+}
