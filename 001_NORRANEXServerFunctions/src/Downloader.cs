@@ -950,6 +950,14 @@ namespace NORRANEX.Server.Functions
                     ApiLoader.DownloadComplete(this, c);
                     ffmpeg.on_video_done(v.Video.Id, (int)v.Resolution);
                 }
+                catch (OperationCanceledException) when (token.IsCancellationRequested)
+                {
+                    // The reads and writes throw on a cancelled token before the checks after them run.
+                    cancelSrc.Item.Dispose();
+                    cancelSrc.Recreate();
+                    if (RedownloadIt)
+                        lock (Queue) Queue.Insert(0, v);
+                }
                 catch (Exception ex)
                 {
                     Console.Out.WriteLine(ex.Message);
