@@ -130,7 +130,7 @@ namespace NORRANEX.Server.Functions
         public static Downloader DL = new Downloader();
         public Downloader()
         {
-            foreach (string dir in new[] { "Info", "Converted", "NotConverted", "Audio", "Download", "Thumbnails" }) Directory.CreateDirectory(dir);
+            foreach (string dir in new[] { "Info", "Converted", "NotConverted", "Audio", "Download" }) Directory.CreateDirectory(dir);
         }
 
         public static YoutubeClient CreateYoutubeClient()

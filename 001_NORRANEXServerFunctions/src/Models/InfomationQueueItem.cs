@@ -27,38 +27,34 @@ namespace NORRANEX.Server.Models
 
         public bool DownloadActualDataAfterwards { get; }
 
-        public InfomationQueueItem(VideoId id, Resolution res, bool downloadActualDataAfterwards)
+        InfomationQueueItem(Resolution res, bool downloadActualDataAfterwards)
+        {
+            resolution = res;
+            DownloadActualDataAfterwards = downloadActualDataAfterwards;
+        }
+        public InfomationQueueItem(VideoId id, Resolution res, bool downloadActualDataAfterwards) : this(res, downloadActualDataAfterwards)
         {
             video = id;
-            resolution = res;
-            DownloadActualDataAfterwards = downloadActualDataAfterwards;
         }
-        public InfomationQueueItem(PlaylistId id, Resolution res, bool downloadActualDataAfterwards)
+        public InfomationQueueItem(PlaylistId id, Resolution res, bool downloadActualDataAfterwards) : this(res, downloadActualDataAfterwards)
         {
             playlist = id;
-            resolution = res;
-            DownloadActualDataAfterwards = downloadActualDataAfterwards;
         }
-        public InfomationQueueItem(ChannelId id, Resolution res, bool downloadActualDataAfterwards)
+        public InfomationQueueItem(ChannelId id, Resolution res, bool downloadActualDataAfterwards) : this(res, downloadActualDataAfterwards)
         {
             channel = id;
-            resolution = res;
-            DownloadActualDataAfterwards = downloadActualDataAfterwards;
         }
-        public InfomationQueueItem(UserName id, Resolution res, bool downloadActualDataAfterwards)
+        public InfomationQueueItem(UserName id, Resolution res, bool downloadActualDataAfterwards) : this(res, downloadActualDataAfterwards)
         {
             user = id;
-            resolution = res;
-            DownloadActualDataAfterwards = downloadActualDataAfterwards;
         }
         // A plain file, queued for download.
-        public InfomationQueueItem(Uri uri)
+        public InfomationQueueItem(Uri uri) : this(Resolution.NoConvert, true)
         {
             file = uri;
-            DownloadActualDataAfterwards = true;
         }
         // The video's closed captions.
-        public InfomationQueueItem(VideoId id)
+        public InfomationQueueItem(VideoId id) : this(Resolution.NoConvert, false)
         {
             video = id;
             captions = true;
