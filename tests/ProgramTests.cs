@@ -14,7 +14,7 @@ namespace NORRANEX.Tests
         public ProgramTests() => _ = Env.Port;
 
         [Fact]
-        public void The_routes_serve_the_jobs_over_HTTP()
+        public async Task The_routes_serve_the_jobs_over_HTTP()
         {
             string page = Env.Get("/");
             Assert.Contains("<h2>Queue</h2>", page);
@@ -23,7 +23,7 @@ namespace NORRANEX.Tests
             Assert.Equal("[]", Env.Get("/GetQueue"));
             Assert.Contains("\"Id\":\"PLstandin0001\",\"Kind\":1", Env.Get("/Search?q=clip+playlist"));
             Assert.Null(Env.Get("/DownloadItem?id=alpha000001&res=Bogus"));
-            Assert.Equal(HttpStatusCode.NotFound, Env.Http.GetAsync("http://127.0.0.1:" + Env.Port + "/NoSuchRoute").Result.StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await Env.Http.GetAsync("http://127.0.0.1:" + Env.Port + "/NoSuchRoute")).StatusCode);
         }
 
         [Fact]
@@ -34,7 +34,7 @@ namespace NORRANEX.Tests
                 await udp.SendAsync(new byte[] { 1 }, 1, new IPEndPoint(IPAddress.Loopback, Env.Port));
                 Task<UdpReceiveResult> answer = udp.ReceiveAsync();
                 Assert.Same(answer, await Task.WhenAny(answer, Task.Delay(10000)));
-                Broadcast b = JsonConvert.DeserializeObject<Broadcast>(Encoding.UTF8.GetString(answer.Result.Buffer));
+                Broadcast b = JsonConvert.DeserializeObject<Broadcast>(Encoding.UTF8.GetString((await answer).Buffer));
                 Assert.Equal(Env.Port, b.port);
                 Assert.Equal(Dns.GetHostName(), b.name);
             }
