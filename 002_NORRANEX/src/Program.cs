@@ -47,6 +47,7 @@ namespace NORRANEX
         // Makes the working folders, loads the extensions, starts the download loops and serves the routes and discovery on port.
         public static void Start(ushort port)
         {
+            // Creating the downloader makes the working folders.
             Downloader dl = Downloader.DL;
             ApiLoader.Load();
             Task.Run(() => dl.DownloadThread());
