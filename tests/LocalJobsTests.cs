@@ -24,8 +24,9 @@ namespace NORRANEX.Tests
             Assert.Equal("srch0000003", ids("v/srch0000003"));
             Assert.Equal("srch0000001,srch0000002", ids("c/Search Tester"));
             Assert.Equal("srch0000003", ids("c/UCother"));
-            Assert.Equal("srch0000001", ids("longer/0:01:00"));
-            Assert.Equal("srch0000002,srch0000003", ids("shorter/0:01:00"));
+            Assert.Equal("srch0000002,srch0000003", ids("longer/0:01:00"));
+            Assert.Equal("srch0000001", ids("shorter/0:01:00"));
+            Assert.Equal("srch0000001,srch0000003", ids("shorter/100"));
             Assert.Empty(Downloader.SearchFor("Nothing matches this"));
         }
 

@@ -90,26 +90,26 @@ namespace NORRANEX.Server.Functions
                 else if (str.StartsWith("longer/", StringComparison.Ordinal))
                 {
                     string tm = str.Substring(7);
-                    if (TimeSpan.TryParse(tm, out var res))
+                    if (tm.Contains(':') && TimeSpan.TryParse(tm, out var res))
                     {
-                        return res.TotalSeconds > e.Duration;
+                        return e.Duration > res.TotalSeconds;
                     }
                     else
                     {
                         if (long.TryParse(tm, out var ln))
-                            return ln > e.Duration;
+                            return e.Duration > ln;
                     }
                 }
                 if (str.StartsWith("shorter/", StringComparison.Ordinal))
                 {
                     string tm = str.Substring(8);
-                    if (TimeSpan.TryParse(tm, out var res))
+                    if (tm.Contains(':') && TimeSpan.TryParse(tm, out var res))
                     {
-                        return res.TotalSeconds < e.Duration;
+                        return e.Duration < res.TotalSeconds;
                     }
                     else
                     {
-                        return long.TryParse(tm, out var ln) && ln < e.Duration;
+                        return long.TryParse(tm, out var ln) && e.Duration < ln;
                     }
                 }
                 if (e.Title.Length < str.Length) return false;
@@ -257,6 +257,7 @@ namespace NORRANEX.Server.Functions
                     {
                         if (int.TryParse(mvto, out var res))
                         {
+                            res = Math.Clamp(res, 0, Downloader.DL.Queue.Count);
                             SavedVideoObject o = Downloader.DL.Queue[act];
                             Downloader.DL.Queue.Remove(o);
                             if (res > act)
@@ -327,6 +328,7 @@ namespace NORRANEX.Server.Functions
                     {
                         if (int.TryParse(mvto, out var res))
                         {
+                            res = Math.Clamp(res, 0, Downloader.DL.Queue.Count);
                             SavedVideoObject o = Downloader.DL.Queue[act];
                             Downloader.DL.Queue.Remove(o);
                             if (res > act)
@@ -926,7 +928,6 @@ namespace NORRANEX.Server.Functions
                     if (v.RegularFile)
                     {
                         await DownloadFileAsync(v, token);
-                        return;
                     }
                     else
                     {
@@ -1002,8 +1003,8 @@ namespace NORRANEX.Server.Functions
                 Directory.CreateDirectory(Path.GetDirectoryName(pth));
                 if (!File.Exists(pth))
                 {
-                    using (FileStream fs = File.Create(pth))
                     using (Stream strm = Http.GetStreamAsync(tnail).Result)
+                    using (FileStream fs = File.Create(pth))
                     {
                         strm.CopyTo(fs);
                     }

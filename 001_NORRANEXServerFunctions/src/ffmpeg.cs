@@ -6,7 +6,7 @@ namespace NORRANEX.Server.Functions
     // Runs the ffmpeg program.
     public static class ffmpeg
     {
-        // Called after each finished video with its id and (int)Resolution; set it to act on finished videos.
+        // Called after each finished download with its id and (int)Resolution; set it to act on finished downloads.
         public static Action<string, int> on_video_done = (id, resolution) => { };
 
         public static void mux(string video, string audio, string output)
