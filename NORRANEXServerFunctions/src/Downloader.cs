@@ -424,7 +424,7 @@ namespace NORRANEX.Server.Functions
                 .GetVideoOnlyStreams()
                 .GetWithHighestVideoQuality();
                 P.Length = videostrm.Size.Bytes + audiostrm.Size.Bytes;
-                var pricontent = new ProgressTwo(videostrm.Size.Bytes, audiostrm.Size.Bytes, DownloadP);
+                var progress = new ProgressTwo(videostrm.Size.Bytes, audiostrm.Size.Bytes, DownloadP);
                 long pos = 0;
                 long len = 0;
                 using (FileStream destinationStream = File.Open(mypath, FileMode.OpenOrCreate, FileAccess.ReadWrite))
@@ -449,12 +449,9 @@ namespace NORRANEX.Server.Functions
                         }
                         len = videoStream.Length;
                         pos = destinationStream.Length;
+                        if (pos >= len)
                         {
-                            IProgress<double> myProgress = pricontent.Video;
-                            if (pos >= len)
-                            {
-                                myProgress.Report(1);
-                            }
+                            progress.Video.Report(1);
                         }
                         videoStream.Seek(destinationStream.Length, SeekOrigin.Begin);
                         destinationStream.Seek(destinationStream.Length, SeekOrigin.Begin);
@@ -498,15 +495,11 @@ namespace NORRANEX.Server.Functions
                                 return;
                             }
                             pos += read;
-                            double t = (double)pos / len;
-                            {
-                                IProgress<double> myProgress = pricontent.Video;
-                                myProgress.Report(t);
-                            }
+                            progress.Video.Report((double)pos / len);
                         } while (read > 0);
                     }
                 }
-                ((IProgress<double>)pricontent.Video).Report(1);
+                progress.Video.Report(1);
                 if (Continue(mypathCompleteAudio))
                 {
                     len = 0;
@@ -532,12 +525,9 @@ namespace NORRANEX.Server.Functions
                         }
                         pos = audiostm.Length;
                         len = destinationStreama.Length;
+                        if (len >= pos)
                         {
-                            IProgress<double> myProgress = pricontent.Audio;
-                            if (len >= pos)
-                            {
-                                myProgress.Report(1);
-                            }
+                            progress.Audio.Report(1);
                         }
                         audiostm.Seek(destinationStreama.Length, SeekOrigin.Begin);
                         destinationStreama.Seek(destinationStreama.Length, SeekOrigin.Begin);
@@ -580,17 +570,13 @@ namespace NORRANEX.Server.Functions
                                 return;
                             }
                             len += reada;
-                            double t = (double)len / pos;
-                            {
-                                IProgress<double> myProgress = pricontent.Audio;
-                                myProgress.Report(t);
-                            }
+                            progress.Audio.Report((double)len / pos);
 
                         } while (reada > 0);
                     }
                     File.Move(mypathaudio, mypathCompleteAudio);
                 }
-                ((IProgress<double>)pricontent.Video).Report(1);
+                progress.Video.Report(1);
                 ffmpeg.mux(mypath, mypathCompleteAudio, mypathIncompleteConverting);
                 File.Move(mypathIncompleteConverting, mypathComplete);
             }
@@ -628,12 +614,9 @@ namespace NORRANEX.Server.Functions
                         }
                         len = videoStream.Length;
                         pos = destinationStream.Length;
+                        if (pos >= len)
                         {
-                            IProgress<double> myProgress = DownloadP;
-                            if (pos >= len)
-                            {
-                                myProgress.Report(1);
-                            }
+                            DownloadP.Report(1);
                         }
                         videoStream.Seek(destinationStream.Length, SeekOrigin.Begin);
                         destinationStream.Seek(destinationStream.Length, SeekOrigin.Begin);
@@ -678,11 +661,7 @@ namespace NORRANEX.Server.Functions
                                 return;
                             }
                             pos += read;
-                            double t = (double)pos / len;
-                            {
-                                IProgress<double> myProgress = DownloadP;
-                                myProgress.Report(t);
-                            }
+                            DownloadP.Report((double)pos / len);
                         } while (read > 0);
                     }
                 }
@@ -722,12 +701,9 @@ namespace NORRANEX.Server.Functions
                         }
                         len = audiostm.Length;
                         pos = destinationStream.Length;
+                        if (pos >= len)
                         {
-                            IProgress<double> myProgress = DownloadP;
-                            if (pos >= len)
-                            {
-                                myProgress.Report(1);
-                            }
+                            DownloadP.Report(1);
                         }
                         audiostm.Seek(destinationStream.Length, SeekOrigin.Begin);
                         destinationStream.Seek(destinationStream.Length, SeekOrigin.Begin);
@@ -771,11 +747,7 @@ namespace NORRANEX.Server.Functions
                                 return;
                             }
                             pos += read;
-                            double t = (double)pos / len;
-                            {
-                                IProgress<double> myProgress = DownloadP;
-                                myProgress.Report(t);
-                            }
+                            DownloadP.Report((double)pos / len);
                         } while (read > 0);
                     }
                 }
@@ -834,7 +806,6 @@ namespace NORRANEX.Server.Functions
             long Pos = 0;
             var buffer = new byte[4096];
             var Cycles = 0;
-            IProgress<double> p = DownloadP;
             const int CYCLES_BETWEEN_REPORT = 1;
             using (var srcFile = await request.Content.ReadAsStreamAsync())
             using (var destFile = File.Create(dest))
@@ -879,13 +850,13 @@ namespace NORRANEX.Server.Functions
                     if (++Cycles > CYCLES_BETWEEN_REPORT)
                     {
                         Cycles = 0;
-                        p.Report((double)Pos / Len2);
+                        DownloadP.Report((double)Pos / Len2);
                     }
                     if (read <= 0)
                         break;
                 }
             }
-            p.Report(1);
+            DownloadP.Report(1);
         }
         async Task DownloadItem(CancellationToken token)
         {
@@ -975,7 +946,7 @@ namespace NORRANEX.Server.Functions
                 await DownloadItem(cancelSrc.Item.Token);
             }
         }
-        private Progress<double> DownloadP = new Progress<double>(e =>
+        private IProgress<double> DownloadP = new Progress<double>(e =>
         {
             P.Progress = (int)(e * 100);
             P.ProgressRaw = e;

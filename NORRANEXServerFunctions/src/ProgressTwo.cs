@@ -7,8 +7,8 @@ namespace NORRANEX.Server.Functions
     {
         double video, audio;
 
-        public Progress<double> Video { get; }
-        public Progress<double> Audio { get; }
+        public IProgress<double> Video { get; }
+        public IProgress<double> Audio { get; }
 
         public ProgressTwo(long videoBytes, long audioBytes, IProgress<double> total)
         {
