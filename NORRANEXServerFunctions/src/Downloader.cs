@@ -583,14 +583,14 @@ namespace NORRANEX.Server.Functions
         }
         async Task DownloadSDVideo(SavedVideoObject v, CancellationToken token)
         {
-            string mypath2 = Path.Combine("NotConverted", v.Video.Id + "incomplete.mp4");
-            string mypath2Complete = Path.Combine("NotConverted", v.Video.Id + ".mp4");
-            if (Continue(mypath2Complete))
+            string mypath = Path.Combine("NotConverted", v.Video.Id + "incomplete.mp4");
+            string mypathComplete = Path.Combine("NotConverted", v.Video.Id + ".mp4");
+            if (Continue(mypathComplete))
             {
                 StreamManifest manifest = await GetManifest(ytc, v.Video.Id);
                 IVideoStreamInfo videostrm = manifest.GetMuxedStreams().GetWithHighestVideoQuality();
                 P.Length = videostrm.Size.Bytes;
-                using (FileStream destinationStream = File.Open(mypath2, FileMode.OpenOrCreate, FileAccess.ReadWrite))
+                using (FileStream destinationStream = File.Open(mypath, FileMode.OpenOrCreate, FileAccess.ReadWrite))
                 {
                     long pos = 0;
                     long len = 0;
@@ -665,19 +665,19 @@ namespace NORRANEX.Server.Functions
                         } while (read > 0);
                     }
                 }
-                File.Move(mypath2, mypath2Complete);
+                File.Move(mypath, mypathComplete);
             }
         }
         async Task DownloadAudio(SavedVideoObject v, CancellationToken token)
         {
-            string mypath3 = Path.Combine("Audio", v.Video.Id + "incomplete.mp4");
-            string mypath3Complete = Path.Combine("Audio", v.Video.Id + ".mp4");
-            if (Continue(mypath3Complete))
+            string mypath = Path.Combine("Audio", v.Video.Id + "incomplete.mp4");
+            string mypathComplete = Path.Combine("Audio", v.Video.Id + ".mp4");
+            if (Continue(mypathComplete))
             {
                 StreamManifest manifest = await GetManifest(ytc, v.Video.Id);
                 IStreamInfo audiostrm = manifest.GetAudioOnlyStreams().GetWithHighestBitrate();
                 P.Length = audiostrm.Size.Bytes;
-                using (FileStream destinationStream = File.Open(mypath3, FileMode.OpenOrCreate, FileAccess.ReadWrite))
+                using (FileStream destinationStream = File.Open(mypath, FileMode.OpenOrCreate, FileAccess.ReadWrite))
                 {
                     long pos = 0;
                     long len = 0;
@@ -751,7 +751,7 @@ namespace NORRANEX.Server.Functions
                         } while (read > 0);
                     }
                 }
-                File.Move(mypath3, mypath3Complete);
+                File.Move(mypath, mypathComplete);
             }
         }
         private static string LocalFileName(string name)
@@ -966,7 +966,7 @@ namespace NORRANEX.Server.Functions
                 Console.Out.WriteLine(e.Message);
             }
         }
-        internal void _DownloadThumbnail2(int w, int h, string id, string tnail)
+        internal void _DownloadThumbnailHttp(int w, int h, string id, string tnail)
         {
             try
             {
@@ -997,7 +997,7 @@ namespace NORRANEX.Server.Functions
                         if (downloadThumbs)
                         {
                             foreach (Thumbnail i in e.Thumbnails)
-                                DL._DownloadThumbnail2(i.Resolution.Width, i.Resolution.Height, e.Id, i.Url);
+                                DL._DownloadThumbnailHttp(i.Resolution.Width, i.Resolution.Height, e.Id, i.Url);
                         }
                         media.Add(new SavedMedia() { Title = e.Title, Id = e.Id, Kind = InfoType.Video });
                     });
@@ -1007,7 +1007,7 @@ namespace NORRANEX.Server.Functions
                     if (downloadThumbs)
                     {
                         foreach (Thumbnail i in e.Thumbnails)
-                            DL._DownloadThumbnail2(i.Resolution.Width, i.Resolution.Height, e.Id, i.Url);
+                            DL._DownloadThumbnailHttp(i.Resolution.Width, i.Resolution.Height, e.Id, i.Url);
                     }
                     media.Add(new SavedMedia() { Title = e.Title, Id = e.Id, Kind = InfoType.Playlist });
                 });
@@ -1017,7 +1017,7 @@ namespace NORRANEX.Server.Functions
                     if (downloadThumbs)
                     {
                         foreach (Thumbnail i in e.Thumbnails)
-                            DL._DownloadThumbnail2(i.Resolution.Width, i.Resolution.Height, e.Id, i.Url);
+                            DL._DownloadThumbnailHttp(i.Resolution.Width, i.Resolution.Height, e.Id, i.Url);
                     }
                     media.Add(new SavedMedia() { Title = e.Title, Id = e.Id, Kind = InfoType.Channel });
                 });
